@@ -1,5 +1,4 @@
 using System;
-using Rhino.Collections;
 using Rhino.Geometry;
 using GH = Grasshopper.Kernel;
 

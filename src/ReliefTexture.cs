@@ -8,8 +8,8 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Types.Transforms;
 using Rhino.Geometry;
+using Point = Rhino.Geometry.Point;
 
 namespace ReliefTexture
 {
