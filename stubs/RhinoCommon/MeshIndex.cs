@@ -1,0 +1,202 @@
+// Stand-in for Rhino's RhinoCommon, written from the plug-in's calls: the spatial index a mesh
+// keeps over its faces (a bounding-volume tree of triangles) and the mesh intersections.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry
+{
+    /// <summary>Bounding-volume tree over the mesh's triangles (a quad gives two). Built once,
+    /// read-only afterwards, so parallel queries are safe.</summary>
+    internal sealed class MeshIndex
+    {
+        readonly Point3d[] a, b, c;      // triangle corners
+        readonly int[] face, half;       // face index; 0 = (A, B, C), 1 = (A, C, D)
+        readonly int[] tri;              // triangle order, leaves hold ranges of it
+        readonly List<(BoundingBox box, int left, int right, int start, int count)> nodes = new List<(BoundingBox, int, int, int, int)>();
+
+        public MeshIndex(Mesh m)
+        {
+            var v = m.Vertices.ToPoint3dArray();
+            var ta = new List<Point3d>(); var tb = new List<Point3d>(); var tc = new List<Point3d>();
+            var tf = new List<int>(); var th = new List<int>();
+            for (int f = 0; f < m.Faces.Count; f++)
+            {
+                var q = m.Faces[f];
+                ta.Add(v[q.A]); tb.Add(v[q.B]); tc.Add(v[q.C]); tf.Add(f); th.Add(0);
+                if (q.IsQuad) { ta.Add(v[q.A]); tb.Add(v[q.C]); tc.Add(v[q.D]); tf.Add(f); th.Add(1); }
+            }
+            a = ta.ToArray(); b = tb.ToArray(); c = tc.ToArray(); face = tf.ToArray(); half = th.ToArray();
+            tri = Enumerable.Range(0, a.Length).ToArray();
+            var cen = tri.Select(i => (Vector3d)(a[i] + b[i] + c[i]) * (1.0 / 3)).ToArray();
+            Build(0, tri.Length, cen);
+        }
+
+        int Build(int start, int count, Vector3d[] cen)
+        {
+            var box = new BoundingBox(Enumerable.Range(start, count).SelectMany(i => new[] { a[tri[i]], b[tri[i]], c[tri[i]] }));
+            int id = nodes.Count;
+            nodes.Add((box, -1, -1, start, count));
+            if (count <= 4) return id;
+            var d = box.Diagonal;
+            int axis = d.X >= d.Y && d.X >= d.Z ? 0 : (d.Y >= d.Z ? 1 : 2);
+            var seg = tri.Skip(start).Take(count).ToArray();
+            Array.Sort(seg.Select(i => axis == 0 ? cen[i].X : axis == 1 ? cen[i].Y : cen[i].Z).ToArray(), seg);
+            Array.Copy(seg, 0, tri, start, count);
+            int half2 = count / 2;
+            int l = Build(start, half2, cen), r = Build(start + half2, count - half2, cen);
+            nodes[id] = (box, l, r, start, count);
+            return id;
+        }
+
+        static double BoxDist2(BoundingBox bb, Point3d p)
+        {
+            double dx = Math.Max(0, Math.Max(bb.Min.X - p.X, p.X - bb.Max.X));
+            double dy = Math.Max(0, Math.Max(bb.Min.Y - p.Y, p.Y - bb.Max.Y));
+            double dz = Math.Max(0, Math.Max(bb.Min.Z - p.Z, p.Z - bb.Max.Z));
+            return dx * dx + dy * dy + dz * dz;
+        }
+
+        // Closest point of a triangle to p, with its barycentric weights of a, b, c.
+        static (double, double, double) ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
+        {
+            Vector3d ab = b - a, ac = c - a, ap = p - a;
+            double d1 = ab * ap, d2 = ac * ap;
+            if (d1 <= 0 && d2 <= 0) return (1, 0, 0);
+            Vector3d bp = p - b; double d3 = ab * bp, d4 = ac * bp;
+            if (d3 >= 0 && d4 <= d3) return (0, 1, 0);
+            double vc = d1 * d4 - d3 * d2;
+            if (vc <= 0 && d1 >= 0 && d3 <= 0) { double t = d1 / (d1 - d3); return (1 - t, t, 0); }
+            Vector3d cp = p - c; double d5 = ab * cp, d6 = ac * cp;
+            if (d6 >= 0 && d5 <= d6) return (0, 0, 1);
+            double vb = d5 * d2 - d1 * d6;
+            if (vb <= 0 && d2 >= 0 && d6 <= 0) { double t = d2 / (d2 - d6); return (1 - t, 0, t); }
+            double va = d3 * d6 - d5 * d4;
+            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) { double t = (d4 - d3) / ((d4 - d3) + (d5 - d6)); return (0, 1 - t, t); }
+            double den = 1 / (va + vb + vc);
+            double v = vb * den, w = vc * den;
+            if (double.IsNaN(v) || double.IsNaN(w)) return (1, 0, 0);   // degenerate triangle
+            return (1 - v - w, v, w);
+        }
+
+        public MeshPoint Closest(Point3d p, double maxDistance)
+        {
+            double best = maxDistance * maxDistance;
+            int bestT = -1; (double, double, double) bw = default;
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var n = nodes[stack.Pop()];
+                if (BoxDist2(n.box, p) > best) continue;
+                if (n.left < 0)
+                {
+                    for (int k = n.start; k < n.start + n.count; k++)
+                    {
+                        int t = tri[k];
+                        var w = ClosestOnTriangle(p, a[t], b[t], c[t]);
+                        var q = new Point3d(a[t].X * w.Item1 + b[t].X * w.Item2 + c[t].X * w.Item3,
+                                            a[t].Y * w.Item1 + b[t].Y * w.Item2 + c[t].Y * w.Item3,
+                                            a[t].Z * w.Item1 + b[t].Z * w.Item2 + c[t].Z * w.Item3);
+                        double d = (q - p) * (q - p);
+                        if (d <= best) { best = d; bestT = t; bw = w; }
+                    }
+                    continue;
+                }
+                // The nearer child is searched first so the bound tightens early.
+                bool leftFirst = BoxDist2(nodes[n.left].box, p) <= BoxDist2(nodes[n.right].box, p);
+                stack.Push(leftFirst ? n.right : n.left);
+                stack.Push(leftFirst ? n.left : n.right);
+            }
+            if (bestT < 0) return null;
+            var (wa, wb, wc) = bw;
+            var T = half[bestT] == 0 ? new[] { wa, wb, wc, 0 } : new[] { wa, 0, wb, wc };
+            return new MeshPoint
+            {
+                Point = new Point3d(a[bestT].X * wa + b[bestT].X * wb + c[bestT].X * wc,
+                                    a[bestT].Y * wa + b[bestT].Y * wb + c[bestT].Y * wc,
+                                    a[bestT].Z * wa + b[bestT].Z * wb + c[bestT].Z * wc),
+                FaceIndex = face[bestT], T = T
+            };
+        }
+
+        static bool HitsBox(BoundingBox bb, Point3d o, Vector3d d, double tMin, double tMax)
+        {
+            double[] lo = { bb.Min.X, bb.Min.Y, bb.Min.Z }, hi = { bb.Max.X, bb.Max.Y, bb.Max.Z };
+            double[] po = { o.X, o.Y, o.Z }, dd = { d.X, d.Y, d.Z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (dd[i] == 0) { if (po[i] < lo[i] || po[i] > hi[i]) return false; continue; }
+                double t0 = (lo[i] - po[i]) / dd[i], t1 = (hi[i] - po[i]) / dd[i];
+                if (t0 > t1) { double s = t0; t0 = t1; t1 = s; }
+                tMin = Math.Max(tMin, t0); tMax = Math.Min(tMax, t1);
+                if (tMin > tMax * (1 + 1e-12) + 1e-12) return false;
+            }
+            return true;
+        }
+
+        /// <summary>Every crossing of o + t·d with t in [tMin, tMax], as (t, face), edges included.</summary>
+        public List<(double t, int face)> Hits(Point3d o, Vector3d d, double tMin, double tMax)
+        {
+            var res = new List<(double, int)>();
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var n = nodes[stack.Pop()];
+                if (!HitsBox(n.box, o, d, tMin, tMax)) continue;
+                if (n.left >= 0) { stack.Push(n.left); stack.Push(n.right); continue; }
+                for (int k = n.start; k < n.start + n.count; k++)
+                {
+                    int t = tri[k];
+                    // Möller–Trumbore, with a small tolerance so that a crossing on an edge counts.
+                    Vector3d e1 = b[t] - a[t], e2 = c[t] - a[t], pv = Vector3d.CrossProduct(d, e2);
+                    double det = e1 * pv;
+                    if (Math.Abs(det) < 1e-300) continue;
+                    Vector3d tv = o - a[t];
+                    double u = tv * pv / det;
+                    if (u < -1e-12 || u > 1 + 1e-12) continue;
+                    Vector3d qv = Vector3d.CrossProduct(tv, e1);
+                    double v = d * qv / det;
+                    if (v < -1e-12 || u + v > 1 + 1e-12) continue;
+                    double s = e2 * qv / det;
+                    if (s >= tMin && s <= tMax) res.Add((s, face[t]));
+                }
+            }
+            res.Sort((x, y) => x.Item1.CompareTo(y.Item1));
+            return res;
+        }
+    }
+}
+
+namespace Rhino.Geometry.Intersect
+{
+    public static class Intersection
+    {
+        /// <summary>Points where the segment crosses the mesh, in order along it; a crossing on a
+        /// shared edge is given once.</summary>
+        public static Point3d[] MeshLine(Mesh mesh, Line line, out int[] faceIds)
+        {
+            var d = line.To - line.From;
+            var hits = mesh.Faces.Count == 0 ? new List<(double t, int face)>() : mesh.Index.Hits(line.From, d, 0, 1);
+            double tol = 1e-12 * Math.Max(1, d.Length);
+            hits = hits.Where((h, i) => i == 0 || (h.t - hits[i - 1].t) * d.Length > tol).ToList();
+            faceIds = hits.Select(h => h.face).ToArray();
+            return hits.Select(h => line.From + d * h.t).ToArray();
+        }
+
+        public static double MeshRay(Mesh mesh, Ray3d ray) => MeshRay(mesh, ray, out _);
+
+        /// <summary>The ray parameter of the first hit in front of the ray's start (the distance
+        /// for a unit direction) and the face hit; negative when nothing is hit.</summary>
+        public static double MeshRay(Mesh mesh, Ray3d ray, out int[] meshFaceIndices)
+        {
+            meshFaceIndices = new int[0];
+            if (mesh.Faces.Count == 0) return -1;
+            var hit = mesh.Index.Hits(ray.Position, ray.Direction, 0, double.MaxValue).FirstOrDefault(h => h.t > 0);
+            if (hit.t <= 0) return -1;
+            meshFaceIndices = new[] { hit.face };
+            return hit.t;
+        }
+    }
+}
