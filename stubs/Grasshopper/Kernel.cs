@@ -376,6 +376,7 @@ namespace Grasshopper.Kernel
                 case bool b: return new GH_Boolean(b);
                 case string s: return new GH_String(s);
                 case Point3d p: return new GH_Point(p);
+                case Rhino.Geometry.Point pt: return new GH_Point(pt.Location);
                 case Vector3d v: return new GH_Vector(v);
                 case Plane pl: return new GH_Plane(pl);
                 case Curve c: return new GH_Curve(c);
