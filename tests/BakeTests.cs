@@ -86,7 +86,7 @@ namespace ReliefTexture.Tests
             var px = ReadPng16(path);
             // The returned field lays pixel i of row 16 at x = 20 i / 63, y = 10 (1 − 16 / 31).
             var back = cut.FieldOut().At(Enumerable.Range(0, 64).Select(i => P(i * 20.0 / 63, 10 * (1 - 16.0 / 31))).ToArray());
-            for (int i = 0; i < 64; i++) Assert.Equal(1 - back[i], px[16, i], 4);
+            for (int i = 0; i < 64; i++) Assert.InRange(px[16, i], 1 - back[i] - 1e-5, 1 - back[i] + 1e-5);
             Assert.Contains("fraise 2", (string)cut.Out(1));
         }
 
