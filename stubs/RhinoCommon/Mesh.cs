@@ -88,7 +88,8 @@ namespace Rhino.Geometry
             foreach (var f in mesh.Faces)
             {
                 var n = Mesh.FaceCross(v, f);
-                foreach (int i in f.Corners) sum[i] += n;
+                sum[f.A] += n; sum[f.B] += n; sum[f.C] += n;
+                if (f.IsQuad) sum[f.D] += n;
             }
             for (int i = 0; i < sum.Length; i++) sum[i].Unitize();
             items.Clear(); items.AddRange(sum);
@@ -234,11 +235,12 @@ namespace Rhino.Geometry
         /// <summary>One id per distinct vertex position, as Rhino's topology vertices.</summary>
         internal int[] TopologyIds(out int count)
         {
-            var ids = new Dictionary<Point3d, int>();
+            var ids = new Dictionary<(double, double, double), int>();
             var map = new int[Vertices.Count];
             for (int i = 0; i < map.Length; i++)
             {
-                if (!ids.TryGetValue(Vertices.items[i], out int id)) ids[Vertices.items[i]] = id = ids.Count;
+                var p = Vertices.items[i];
+                if (!ids.TryGetValue((p.X, p.Y, p.Z), out int id)) ids[(p.X, p.Y, p.Z)] = id = ids.Count;
                 map[i] = id;
             }
             count = ids.Count;

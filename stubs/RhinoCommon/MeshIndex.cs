@@ -13,7 +13,9 @@ namespace Rhino.Geometry
         readonly Point3d[] a, b, c;      // triangle corners
         readonly int[] face, half;       // face index; 0 = (A, B, C), 1 = (A, C, D)
         readonly int[] tri;              // triangle order, leaves hold ranges of it
-        readonly List<(BoundingBox box, int left, int right, int start, int count)> nodes = new List<(BoundingBox, int, int, int, int)>();
+        // Nodes: box, children (-1 for a leaf) and the leaf's range of tri.
+        readonly List<BoundingBox> box = new List<BoundingBox>();
+        readonly List<int> left = new List<int>(), right = new List<int>(), first = new List<int>(), count = new List<int>();
 
         public MeshIndex(Mesh m)
         {
@@ -32,20 +34,19 @@ namespace Rhino.Geometry
             Build(0, tri.Length, cen);
         }
 
-        int Build(int start, int count, Vector3d[] cen)
+        int Build(int start, int n, Vector3d[] cen)
         {
-            var box = new BoundingBox(Enumerable.Range(start, count).SelectMany(i => new[] { a[tri[i]], b[tri[i]], c[tri[i]] }));
-            int id = nodes.Count;
-            nodes.Add((box, -1, -1, start, count));
-            if (count <= 4) return id;
-            var d = box.Diagonal;
+            var bb = new BoundingBox(Enumerable.Range(start, n).SelectMany(i => new[] { a[tri[i]], b[tri[i]], c[tri[i]] }));
+            int id = box.Count;
+            box.Add(bb); left.Add(-1); right.Add(-1); first.Add(start); count.Add(n);
+            if (n <= 4) return id;
+            var d = bb.Diagonal;
             int axis = d.X >= d.Y && d.X >= d.Z ? 0 : (d.Y >= d.Z ? 1 : 2);
-            var seg = tri.Skip(start).Take(count).ToArray();
+            var seg = tri.Skip(start).Take(n).ToArray();
             Array.Sort(seg.Select(i => axis == 0 ? cen[i].X : axis == 1 ? cen[i].Y : cen[i].Z).ToArray(), seg);
-            Array.Copy(seg, 0, tri, start, count);
-            int half2 = count / 2;
-            int l = Build(start, half2, cen), r = Build(start + half2, count - half2, cen);
-            nodes[id] = (box, l, r, start, count);
+            Array.Copy(seg, 0, tri, start, n);
+            int l = Build(start, n / 2, cen), r = Build(start + n / 2, n - n / 2, cen);
+            left[id] = l; right[id] = r;
             return id;
         }
 
@@ -83,15 +84,16 @@ namespace Rhino.Geometry
         {
             double best = maxDistance * maxDistance;
             int bestT = -1; (double, double, double) bw = default;
-            var stack = new Stack<int>();
-            stack.Push(0);
-            while (stack.Count > 0)
+            var stack = new int[64];
+            int top = 0;
+            stack[top++] = 0;
+            while (top > 0)
             {
-                var n = nodes[stack.Pop()];
-                if (BoxDist2(n.box, p) > best) continue;
-                if (n.left < 0)
+                int n = stack[--top];
+                if (BoxDist2(box[n], p) > best) continue;
+                if (left[n] < 0)
                 {
-                    for (int k = n.start; k < n.start + n.count; k++)
+                    for (int k = first[n]; k < first[n] + count[n]; k++)
                     {
                         int t = tri[k];
                         var w = ClosestOnTriangle(p, a[t], b[t], c[t]);
@@ -104,9 +106,9 @@ namespace Rhino.Geometry
                     continue;
                 }
                 // The nearer child is searched first so the bound tightens early.
-                bool leftFirst = BoxDist2(nodes[n.left].box, p) <= BoxDist2(nodes[n.right].box, p);
-                stack.Push(leftFirst ? n.right : n.left);
-                stack.Push(leftFirst ? n.left : n.right);
+                bool leftFirst = BoxDist2(box[left[n]], p) <= BoxDist2(box[right[n]], p);
+                stack[top++] = leftFirst ? right[n] : left[n];
+                stack[top++] = leftFirst ? left[n] : right[n];
             }
             if (bestT < 0) return null;
             var (wa, wb, wc) = bw;
@@ -121,32 +123,31 @@ namespace Rhino.Geometry
         }
 
         static bool HitsBox(BoundingBox bb, Point3d o, Vector3d d, double tMin, double tMax)
+            => Slab(bb.Min.X, bb.Max.X, o.X, d.X, ref tMin, ref tMax) && Slab(bb.Min.Y, bb.Max.Y, o.Y, d.Y, ref tMin, ref tMax)
+            && Slab(bb.Min.Z, bb.Max.Z, o.Z, d.Z, ref tMin, ref tMax);
+
+        static bool Slab(double lo, double hi, double o, double d, ref double tMin, ref double tMax)
         {
-            double[] lo = { bb.Min.X, bb.Min.Y, bb.Min.Z }, hi = { bb.Max.X, bb.Max.Y, bb.Max.Z };
-            double[] po = { o.X, o.Y, o.Z }, dd = { d.X, d.Y, d.Z };
-            for (int i = 0; i < 3; i++)
-            {
-                if (dd[i] == 0) { if (po[i] < lo[i] || po[i] > hi[i]) return false; continue; }
-                double t0 = (lo[i] - po[i]) / dd[i], t1 = (hi[i] - po[i]) / dd[i];
-                if (t0 > t1) { double s = t0; t0 = t1; t1 = s; }
-                tMin = Math.Max(tMin, t0); tMax = Math.Min(tMax, t1);
-                if (tMin > tMax * (1 + 1e-12) + 1e-12) return false;
-            }
-            return true;
+            if (d == 0) return o >= lo && o <= hi;
+            double t0 = (lo - o) / d, t1 = (hi - o) / d;
+            if (t0 > t1) { double s = t0; t0 = t1; t1 = s; }
+            tMin = Math.Max(tMin, t0); tMax = Math.Min(tMax, t1);
+            return tMin <= tMax * (1 + 1e-12) + 1e-12;
         }
 
         /// <summary>Every crossing of o + t·d with t in [tMin, tMax], as (t, face), edges included.</summary>
         public List<(double t, int face)> Hits(Point3d o, Vector3d d, double tMin, double tMax)
         {
             var res = new List<(double, int)>();
-            var stack = new Stack<int>();
-            stack.Push(0);
-            while (stack.Count > 0)
+            var stack = new int[64];
+            int top = 0;
+            stack[top++] = 0;
+            while (top > 0)
             {
-                var n = nodes[stack.Pop()];
-                if (!HitsBox(n.box, o, d, tMin, tMax)) continue;
-                if (n.left >= 0) { stack.Push(n.left); stack.Push(n.right); continue; }
-                for (int k = n.start; k < n.start + n.count; k++)
+                int n = stack[--top];
+                if (!HitsBox(box[n], o, d, tMin, tMax)) continue;
+                if (left[n] >= 0) { stack[top++] = left[n]; stack[top++] = right[n]; continue; }
+                for (int k = first[n]; k < first[n] + count[n]; k++)
                 {
                     int t = tri[k];
                     // Möller–Trumbore, with a small tolerance so that a crossing on an edge counts.
