@@ -9,9 +9,6 @@ namespace ReliefTexture.Tests
 {
     public class ApplyTests
     {
-        // Ribs of period 10 along X with Width 1 and no warp: h = |cos(π x / 10)|.
-        static PatternFieldComponent Ribs() => new PatternFieldComponent().Set(0, 6).Set(1, 10.0).Set(2, 1.0).Set(4, 0.0);
-        static double H(double x) => Math.Abs(Math.Cos(Math.PI * x / 10));
 
         static Mesh Apply(Action<ApplyComponent> inputs, out ApplyComponent apply, GeometryBase geo = null)
         {
@@ -26,7 +23,7 @@ namespace ReliefTexture.Tests
         public void DisplacesByDepthTimesTheField()
         {
             var m = Apply(a => a.Set(2, 3.0), out _);
-            Assert.All(m.Vertices, v => Assert.Equal(3 * H(v.X), v.Z, 9));
+            Assert.All(m.Vertices, v => Assert.Equal(3 * Rib(v.X), v.Z, 9));
         }
 
         [Fact]
@@ -35,7 +32,7 @@ namespace ReliefTexture.Tests
             var m = Apply(a => a.Set(2, 0.0).Set(4, 0.5), out _);
 
             // Holes where h < 0.5, i.e. 10/3 < x < 20/3 in each period; cut vertices lie on x = 10/3.
-            Assert.All(m.Vertices, v => Assert.True(H(v.X) >= 0.5 - 1e-4, $"vertex in a hole at x={v.X}"));
+            Assert.All(m.Vertices, v => Assert.True(Rib(v.X) >= 0.5 - 1e-4, $"vertex in a hole at x={v.X}"));
             Assert.Contains(m.Vertices, v => Math.Abs(v.X - 10.0 / 3) < 1e-4);
             Assert.Contains(m.Vertices, v => Math.Abs(v.X - 20.0 / 3) < 1e-4);
             Assert.Equal(5, m.SplitDisjointPieces().Length);
@@ -55,7 +52,7 @@ namespace ReliefTexture.Tests
         {
             var m = Apply(a => a.Set(2, 1.0).Set(6, 4.0), out _);
             Assert.All(m.Vertices.Where(v => v.Y == 0 || v.X == 40), v => Assert.Equal(0, v.Z, 12));
-            Assert.Equal(H(10), m.Vertices.First(v => v.X == 10 && v.Y == 10).Z, 9);
+            Assert.Equal(Rib(10), m.Vertices.First(v => v.X == 10 && v.Y == 10).Z, 9);
             Assert.InRange(m.Vertices.First(v => v.X == 10 && v.Y == 1).Z, 0.05, 0.5);
         }
 
@@ -66,8 +63,8 @@ namespace ReliefTexture.Tests
             var uv = Apply(a => a.Set(2, 1.0).Set(7, true), out _, moved);
             var world = Apply(a => a.Set(2, 1.0), out _, moved);
 
-            Assert.All(uv.Vertices, v => Assert.Equal(7 + H(v.X - 2.5), v.Z, 9));
-            Assert.All(world.Vertices, v => Assert.Equal(7 + H(v.X), v.Z, 9));
+            Assert.All(uv.Vertices, v => Assert.Equal(7 + Rib(v.X - 2.5), v.Z, 9));
+            Assert.All(world.Vertices, v => Assert.Equal(7 + Rib(v.X), v.Z, 9));
         }
 
         [Fact]
@@ -97,10 +94,10 @@ namespace ReliefTexture.Tests
             var away = Apply(a => a.Set(2, 1.0).Set(10, new Point(P(0, 0))).Set(11, 5.0).Set(12, true), out _);
 
             Assert.Equal(1, near.Vertices.First(v => v.X == 0 && v.Y == 0).Z, 9);
-            Assert.Equal(H(40), near.Vertices.First(v => v.X == 40 && v.Y == 10).Z, 9);
+            Assert.Equal(Rib(40), near.Vertices.First(v => v.X == 40 && v.Y == 10).Z, 9);
             Assert.All(near.Vertices.Where(v => v.X > 5 && v.X < 35), v => Assert.Equal(0, v.Z, 12));
             Assert.Equal(0, away.Vertices.First(v => v.X == 0 && v.Y == 0).Z, 12);
-            Assert.Equal(H(20), away.Vertices.First(v => v.X == 20 && v.Y == 10).Z, 9);
+            Assert.Equal(Rib(20), away.Vertices.First(v => v.X == 20 && v.Y == 10).Z, 9);
         }
 
         [Fact]

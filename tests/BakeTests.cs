@@ -11,8 +11,6 @@ namespace ReliefTexture.Tests
 {
     public class BakeTests
     {
-        static PatternFieldComponent Ribs() => new PatternFieldComponent().Set(0, 6).Set(1, 10.0).Set(2, 1.0).Set(4, 0.0);
-        static double A(double x) => Math.Abs(Math.Cos(Math.PI * x / 10));
         static string TempPng() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "map.png");
 
         /// <summary>Reads a 16-bit greyscale PNG whose rows carry no filter, values scaled to 0..1.</summary>
@@ -58,13 +56,13 @@ namespace ReliefTexture.Tests
                 for (int y = 0; y < 4; y++)
                     for (int x = 0; x < 8; x++)
                     {
-                        Assert.Equal(A(1.25 + 2.5 * x), px[y, x], 4);
-                        Assert.Equal(Math.Round(A(1.25 + 2.5 * x) * 255), bmp.GetPixel(x, y).R);
+                        Assert.Equal(Rib(1.25 + 2.5 * x), px[y, x], 4);
+                        Assert.Equal(Math.Round(Rib(1.25 + 2.5 * x) * 255), bmp.GetPixel(x, y).R);
                     }
             }
             Assert.Equal($"8 × 4 px · pixel 2.5 · fraise —\nÉcrit : {p16} (16 bits) · relief 2 pour blanc = 1", b16.Out(1));
             // The returned field is the baked picture laid on the plane.
-            Assert.Equal(A(3.75), b16.FieldOut().At(P(3.75, 6.25))[0], 6);
+            Assert.Equal(Rib(3.75), b16.FieldOut().At(P(3.75, 6.25))[0], 6);
         }
 
         [Fact]

@@ -59,6 +59,10 @@ namespace ReliefTexture.Tests
 
         public static Point3d P(double x, double y, double z = 0) => new Point3d(x, y, z);
 
+        /// <summary>Pattern Field giving ribs along X with no warp: h = |cos(π x / scale)|.</summary>
+        public static PatternFieldComponent Ribs(double scale = 10) => new PatternFieldComponent().Set(0, 6).Set(1, scale).Set(2, 1.0).Set(4, 0.0);
+        public static double Rib(double x, double scale = 10) => System.Math.Abs(System.Math.Cos(System.Math.PI * x / scale));
+
         public static Mesh Box(double size, double edge)
         {
             var m = new Mesh();

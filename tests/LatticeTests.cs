@@ -27,7 +27,7 @@ namespace ReliefTexture.Tests
         public void FillsABoxWithTpmsStrutsVoronoiOrAField()
         {
             var gyroid = Lattice(0); var struts = Lattice(9); var voronoi = Lattice(12);
-            var ribs = new PatternFieldComponent().Set(0, 6).Set(1, 10.0).Set(2, 1.0).Set(4, 0.0);
+            var ribs = Ribs();
             var field = Lattice(4).Wire(6, ribs);
             Solve(gyroid, struts, voronoi, ribs, field);
 

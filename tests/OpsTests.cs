@@ -9,12 +9,10 @@ namespace ReliefTexture.Tests
 {
     public class OpsTests
     {
-        // Ribs without warp: h = |cos(π x / scale)|.
-        static PatternFieldComponent Ribs(double scale) => new PatternFieldComponent().Set(0, 6).Set(1, scale).Set(2, 1.0).Set(4, 0.0);
         static readonly double[] Xs = { 0, 1.5, 3, 4.5, 7, 9, 12.5, 17 };
         static Point3d[] Pts => Xs.Select(x => P(x, 2)).ToArray();
-        static double A(double x) => Math.Abs(Math.Cos(Math.PI * x / 10));
-        static double B(double x) => Math.Abs(Math.Cos(Math.PI * x / 20));
+        static double A(double x) => Rib(x);
+        static double B(double x) => Rib(x, 20);
         static double C01(double v) => Math.Max(0, Math.Min(1, v));
 
         [Fact]
