@@ -9,11 +9,10 @@ namespace ReliefTexture.Tests
 {
     public class ApplyTests
     {
-
-        static Mesh Apply(Action<ApplyComponent> inputs, out ApplyComponent apply, GeometryBase geo = null)
+        static Mesh Apply(Action<ApplyComponent> inputs, GeometryBase geo = null)
         {
             var ribs = Ribs();
-            apply = new ApplyComponent().Set(0, geo ?? Sheet).Wire(1, ribs).Set(3, 0.5);
+            var apply = new ApplyComponent().Set(0, geo ?? Sheet).Wire(1, ribs).Set(3, 0.5);
             inputs(apply);
             Solve(ribs, apply);
             return apply.MeshOut();
@@ -22,14 +21,14 @@ namespace ReliefTexture.Tests
         [Fact]
         public void DisplacesByDepthTimesTheField()
         {
-            var m = Apply(a => a.Set(2, 3.0), out _);
+            var m = Apply(a => a.Set(2, 3.0));
             Assert.All(m.Vertices, v => Assert.Equal(3 * Rib(v.X), v.Z, 9));
         }
 
         [Fact]
         public void PierceCutsFacesExactlyOnTheIsoLine()
         {
-            var m = Apply(a => a.Set(2, 0.0).Set(4, 0.5), out _);
+            var m = Apply(a => a.Set(2, 0.0).Set(4, 0.5));
 
             // Holes where h < 0.5, i.e. 10/3 < x < 20/3 in each period; cut vertices lie on x = 10/3.
             Assert.All(m.Vertices, v => Assert.True(Rib(v.X) >= 0.5 - 1e-4, $"vertex in a hole at x={v.X}"));
@@ -41,7 +40,7 @@ namespace ReliefTexture.Tests
         [Fact]
         public void ThicknessMakesAClosedSolidBelowTheSurface()
         {
-            var m = Apply(a => a.Set(2, 1.0).Set(4, 0.5).Set(5, 2.0), out _);
+            var m = Apply(a => a.Set(2, 1.0).Set(4, 0.5).Set(5, 2.0));
             Assert.True(m.IsClosed);
             Assert.Equal(-2, m.Vertices.Min(v => v.Z), 9);
             Assert.True(m.Volume() > 0);
@@ -50,7 +49,7 @@ namespace ReliefTexture.Tests
         [Fact]
         public void FadeFlattensTheReliefNearTheSurfaceBorder()
         {
-            var m = Apply(a => a.Set(2, 1.0).Set(6, 4.0), out _);
+            var m = Apply(a => a.Set(2, 1.0).Set(6, 4.0));
             Assert.All(m.Vertices.Where(v => v.Y == 0 || v.X == 40), v => Assert.Equal(0, v.Z, 12));
             Assert.Equal(Rib(10), m.Vertices.First(v => v.X == 10 && v.Y == 10).Z, 9);
             Assert.InRange(m.Vertices.First(v => v.X == 10 && v.Y == 1).Z, 0.05, 0.5);
@@ -60,8 +59,8 @@ namespace ReliefTexture.Tests
         public void UvMapSamplesTheFieldInSurfaceCoordinates()
         {
             var moved = new PlaneSurface(new Plane(P(2.5, 0, 7), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0)), new Interval(0, 40), new Interval(0, 20));
-            var uv = Apply(a => a.Set(2, 1.0).Set(7, true), out _, moved);
-            var world = Apply(a => a.Set(2, 1.0), out _, moved);
+            var uv = Apply(a => a.Set(2, 1.0).Set(7, true), moved);
+            var world = Apply(a => a.Set(2, 1.0), moved);
 
             Assert.All(uv.Vertices, v => Assert.Equal(7 + Rib(v.X - 2.5), v.Z, 9));
             Assert.All(world.Vertices, v => Assert.Equal(7 + Rib(v.X), v.Z, 9));
@@ -81,7 +80,7 @@ namespace ReliefTexture.Tests
         [Fact]
         public void RimRaisesTheBorderOfTheHoles()
         {
-            var m = Apply(a => a.Set(2, 1.0).Set(4, 0.5).Set(8, 2.0).Set(9, 0.1), out _);
+            var m = Apply(a => a.Set(2, 1.0).Set(4, 0.5).Set(8, 2.0).Set(9, 0.1));
             // On the cut the rim adds its full height; far from it (h = 1) nothing.
             Assert.Equal(0.5 + 2, m.Vertices.First(v => Math.Abs(v.X - 10.0 / 3) < 1e-4).Z, 3);
             Assert.Equal(1, m.Vertices.First(v => v.X == 0).Z, 9);
@@ -90,8 +89,8 @@ namespace ReliefTexture.Tests
         [Fact]
         public void AttractorsConcentrateTheReliefAndInvertMovesItAway()
         {
-            var near = Apply(a => a.Set(2, 1.0).Set(10, new Point(P(0, 0)), new PolylineCurve(new[] { P(40, 0), P(40, 20) })).Set(11, 5.0), out _);
-            var away = Apply(a => a.Set(2, 1.0).Set(10, new Point(P(0, 0))).Set(11, 5.0).Set(12, true), out _);
+            var near = Apply(a => a.Set(2, 1.0).Set(10, new Point(P(0, 0)), new PolylineCurve(new[] { P(40, 0), P(40, 20) })).Set(11, 5.0));
+            var away = Apply(a => a.Set(2, 1.0).Set(10, new Point(P(0, 0))).Set(11, 5.0).Set(12, true));
 
             Assert.Equal(1, near.Vertices.First(v => v.X == 0 && v.Y == 0).Z, 9);
             Assert.Equal(Rib(40), near.Vertices.First(v => v.X == 40 && v.Y == 10).Z, 9);
