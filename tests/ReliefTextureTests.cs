@@ -16,7 +16,9 @@ namespace ReliefTexture.Tests
         public void EmbossesAPatternAlongTheSurfaceNormal()
         {
             var relief = new ReliefComponent().Set(0, Sheet).Set(3, 2.0).Set(8, 0.5);
-            Solve(relief);
+            // A falling profile turns the heights upside down.
+            var profiled = new ReliefComponent().Set(0, Sheet).Set(3, 2.0).Set(8, 0.5).Set(18, new PolylineCurve(new[] { P(0, 1), P(1, 0) }));
+            Solve(relief, profiled);
 
             var m = relief.MeshOut();
             Assert.Empty(relief.Messages(GH_RuntimeMessageLevel.Error));
@@ -29,6 +31,7 @@ namespace ReliefTexture.Tests
             var flat = m.Vertices.Select(v => new Point3d(v.X, v.Y, 0)).ToArray();
             var h = f.At(flat);
             for (int i = 0; i < flat.Length; i += 97) Assert.Equal(2 * h[i], m.Vertices[i].Z, 6);
+            for (int i = 0; i < flat.Length; i += 97) Assert.InRange(profiled.MeshOut().Vertices[i].Z, 2 * (1 - h[i]) - 1e-3, 2 * (1 - h[i]) + 1e-3);
         }
 
         [Fact]
