@@ -55,8 +55,11 @@ static class Program
 
         Console.WriteLine();
         foreach (var c in new[] { pattern, apply, check, bake })
-            foreach (GH_RuntimeMessageLevel level in Enum.GetValues(typeof(GH_RuntimeMessageLevel)))
-                foreach (var m in c.RuntimeMessages(level)) Console.WriteLine($"{c.Name} {level}: {m}");
+        {
+            var messages = Enum.GetValues(typeof(GH_RuntimeMessageLevel)).Cast<GH_RuntimeMessageLevel>()
+                .SelectMany(level => c.RuntimeMessages(level).Select(m => $"{level}: {m}")).ToList();
+            Console.WriteLine($"{c.Name} messages: " + (messages.Count == 0 ? "none" : string.Join(" | ", messages)));
+        }
         Console.WriteLine("Field: " + pattern.Params.Output[0].VolatileData[0]);
         var mesh = Out<Mesh>(apply, 0);
         Console.WriteLine($"Relief Apply: {mesh.Vertices.Count} vertices, {mesh.Faces.Count} faces");

@@ -18,7 +18,6 @@ namespace Grasshopper.Instances
         public static Bitmap GetCategoryIcon(string category) => icons.TryGetValue(category, out var b) ? b : null;
         public static char GetCategorySymbolName(string category) => symbols.TryGetValue(category, out var c) ? c : '\0';
 
-        public static List<GH_AssemblyInfo> Libraries { get; } = new List<GH_AssemblyInfo>();
         /// <summary>One instance of every loaded component, for its name, icon and place.</summary>
         public static List<GH_DocumentObject> ObjectProxies { get; } = new List<GH_DocumentObject>();
 
@@ -33,7 +32,6 @@ namespace Grasshopper.Instances
             foreach (var t in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t)))
                 if (((GH_AssemblyPriority)Activator.CreateInstance(t)).PriorityLoad() == GH_LoadingInstruction.Abort) return null;
             var info = (GH_AssemblyInfo)Activator.CreateInstance(infoType);
-            Libraries.Add(info);
             foreach (var t in types.Where(t => typeof(GH_Component).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null))
                 ObjectProxies.Add((GH_DocumentObject)Activator.CreateInstance(t));
             return info;

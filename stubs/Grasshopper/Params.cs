@@ -10,10 +10,10 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Data
 {
+    /// <summary>The address of a data branch; the data here has one branch.</summary>
     public class GH_Path
     {
-        public int[] Indices { get; }
-        public GH_Path(int index) { Indices = new[] { index }; }
+        public GH_Path(int index) { }
     }
 
     /// <summary>The data of a parameter, kept here as one branch.</summary>

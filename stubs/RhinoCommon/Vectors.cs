@@ -21,7 +21,6 @@ namespace Rhino.Geometry
         public static Point3d operator *(Point3d p, double s) => new Point3d(p.X * s, p.Y * s, p.Z * s);
         public static Point3d operator /(Point3d p, double s) => new Point3d(p.X / s, p.Y / s, p.Z / s);
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public struct Vector3d
@@ -49,7 +48,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(double s, Vector3d a) => a * s;
         /// <summary>Dot product.</summary>
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public struct Interval
@@ -98,8 +96,6 @@ namespace Rhino.Geometry
 
     public class Polyline : List<Point3d>
     {
-        public Polyline() { }
-        public Polyline(IEnumerable<Point3d> points) : base(points) { }
         public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) == 0;
         public double Length
         {
