@@ -247,7 +247,7 @@ namespace Rhino.Geometry
             return map;
         }
 
-        /// <summary>Undirected topology edges with the faces that use them.</summary>
+        /// <summary>Undirected topology edges, each with the number of faces that use it.</summary>
         Dictionary<(int, int), int> EdgeUse(int[] topo)
         {
             var edges = new Dictionary<(int, int), int>();
