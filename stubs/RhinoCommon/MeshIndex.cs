@@ -83,7 +83,7 @@ namespace Rhino.Geometry
         public MeshPoint Closest(Point3d p, double maxDistance)
         {
             double best = maxDistance * maxDistance;
-            int bestT = -1; (double, double, double) bw = default;
+            int bestT = -1; (double, double, double) bw = default; Point3d bestQ = default;
             var stack = new int[64];
             int top = 0;
             stack[top++] = 0;
@@ -101,7 +101,7 @@ namespace Rhino.Geometry
                                             a[t].Y * w.Item1 + b[t].Y * w.Item2 + c[t].Y * w.Item3,
                                             a[t].Z * w.Item1 + b[t].Z * w.Item2 + c[t].Z * w.Item3);
                         double d = (q - p) * (q - p);
-                        if (d <= best) { best = d; bestT = t; bw = w; }
+                        if (d <= best) { best = d; bestT = t; bw = w; bestQ = q; }
                     }
                     continue;
                 }
@@ -113,13 +113,7 @@ namespace Rhino.Geometry
             if (bestT < 0) return null;
             var (wa, wb, wc) = bw;
             var T = half[bestT] == 0 ? new[] { wa, wb, wc, 0 } : new[] { wa, 0, wb, wc };
-            return new MeshPoint
-            {
-                Point = new Point3d(a[bestT].X * wa + b[bestT].X * wb + c[bestT].X * wc,
-                                    a[bestT].Y * wa + b[bestT].Y * wb + c[bestT].Y * wc,
-                                    a[bestT].Z * wa + b[bestT].Z * wb + c[bestT].Z * wc),
-                FaceIndex = face[bestT], T = T
-            };
+            return new MeshPoint { Point = bestQ, FaceIndex = face[bestT], T = T };
         }
 
         static bool HitsBox(BoundingBox bb, Point3d o, Vector3d d, double tMin, double tMax)
@@ -135,8 +129,9 @@ namespace Rhino.Geometry
             return tMin <= tMax * (1 + 1e-12) + 1e-12;
         }
 
-        /// <summary>Every crossing of o + t·d with t in [tMin, tMax], as (t, face), edges included.</summary>
-        public List<(double t, int face)> Hits(Point3d o, Vector3d d, double tMin, double tMax)
+        /// <summary>Every crossing of o + t·d with t in [tMin, tMax], as (t, face), edges included.
+        /// With nearestOnly, parts beyond the nearest crossing past tMin are not searched.</summary>
+        public List<(double t, int face)> Hits(Point3d o, Vector3d d, double tMin, double tMax, bool nearestOnly = false)
         {
             var res = new List<(double, int)>();
             var stack = new int[64];
@@ -161,7 +156,9 @@ namespace Rhino.Geometry
                     double v = d * qv / det;
                     if (v < -1e-12 || u + v > 1 + 1e-12) continue;
                     double s = e2 * qv / det;
-                    if (s >= tMin && s <= tMax) res.Add((s, face[t]));
+                    if (s < tMin || s > tMax) continue;
+                    res.Add((s, face[t]));
+                    if (nearestOnly && s > tMin) tMax = s;
                 }
             }
             res.Sort((x, y) => x.Item1.CompareTo(y.Item1));
@@ -194,7 +191,7 @@ namespace Rhino.Geometry.Intersect
         {
             meshFaceIndices = new int[0];
             if (mesh.Faces.Count == 0) return -1;
-            var hit = mesh.Index.Hits(ray.Position, ray.Direction, 0, double.MaxValue).FirstOrDefault(h => h.t > 0);
+            var hit = mesh.Index.Hits(ray.Position, ray.Direction, 0, double.MaxValue, true).FirstOrDefault(h => h.t > 0);
             if (hit.t <= 0) return -1;
             meshFaceIndices = new[] { hit.face };
             return hit.t;
