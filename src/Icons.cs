@@ -66,7 +66,7 @@ namespace ReliefTexture
         static void DrawRelief(Graphics g) {
             using (var card = Bumps(2, 22, 15, 21, 3, 7)) {
                 using (var br = new LinearGradientBrush(new PointF(0, 6), new PointF(0, 22), BlueLight, Blue)) {
-                    g.FillPath(br, card); g.DrawPath(P(BlueDark, 1.2f), card);
+                    g.FillPath(br, card); using (var pen = P(BlueDark, 1.2f)) g.DrawPath(pen, card);
                 }
             }
             // Dots sit on the three crests: t = 1/6, 1/2, 5/6 gives x ≈ 5.3, 12, 18.7, just below

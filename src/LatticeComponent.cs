@@ -126,7 +126,7 @@ namespace ReliefTexture
                 voxel = Math.Max(target, Math.Pow(envVol / 4e6, 1.0 / 3));
                 // The 1 % margin keeps floating-point noise from reporting a cap that did not
                 // happen.
-                if (voxel > target * 1.01) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Voxel auto limité à " + voxel.ToString("0.###") + " (budget ~4 M voxels)");
+                if (voxel > target * 1.01) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Voxel auto limité à " + voxel.ToString("0.###") + " (budget ~4 M voxels)");
             }
             else
             {
@@ -134,7 +134,7 @@ namespace ReliefTexture
                 if (wall > 0 && voxel > wall / 2) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Voxel {voxel:0.##} > Wall / 2 : parois mal résolues, mettre Voxel ≤ {wall / 2.5:0.##} ou 0 (auto)");
             }
             if (skin > 0 && voxel > skin / 2) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Peau ({skin:0.##}) plus fine que 2 voxels ({voxel:0.##}) : elle se déchire en lanières ; mettre Voxel ≤ {skin / 2:0.##} ou 0 (auto)");
-            if (smooth > 8) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Au-delà de 6 à 8 passes, le lissage arrondit la forme ; plafonné à 20");
+            if (smooth > 8) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Au-delà de 6 à 8 passes, le lissage arrondit la forme ; plafonné à 20");
             // An out-of-range type falls back to the nearest valid index. Smoothing is clamped to
             // 0..20 and Clean to at least 0 in the call.
             type = Math.Max(0, Math.Min(Lattice.Types.Length - 1, type));

@@ -78,7 +78,7 @@ namespace ReliefTexture.Tests
             Assert.Equal(new[] { "Cell et Wall doivent être > 0" }, cell.Messages(GH_RuntimeMessageLevel.Warning));
             Assert.Contains("Voxel 2 > Wall / 2 : parois mal résolues, mettre Voxel ≤ 0.6 ou 0 (auto)", coarse.Messages(GH_RuntimeMessageLevel.Remark));
             Assert.Contains("Paroi < 2 voxels : réduire Voxel pour des parois nettes", coarse.Messages(GH_RuntimeMessageLevel.Remark));
-            Assert.Equal(new[] { "Au-delà de 6 à 8 passes, le lissage arrondit la forme ; plafonné à 20" }, smooth.Messages(GH_RuntimeMessageLevel.Error));
+            Assert.Equal(new[] { "Au-delà de 6 à 8 passes, le lissage arrondit la forme ; plafonné à 20" }, smooth.Messages(GH_RuntimeMessageLevel.Remark));
             Assert.Equal(new[] { "Grille trop fine (66923416 voxels) : augmenter Voxel" }, fine.Messages(GH_RuntimeMessageLevel.Warning));
             Assert.Null(fine.Out());
             Assert.Equal(new[] { "Type Champ : brancher un champ F" }, noField.Messages(GH_RuntimeMessageLevel.Warning));
