@@ -101,7 +101,7 @@ namespace ReliefTexture
         raw[o++] = 0; // filtre None
         for (int x = 0; x < w; x++)
         {
-          int v = (int)Math.Round((double)(Math.Max(0f, Math.Min(1f, px[y * w + x])) * 65535f));
+          int v = (int)Math.Round(Math.Max(0f, Math.Min(1f, px[y * w + x])) * 65535f);
           raw[o++] = (byte)(v >> 8);
           raw[o++] = (byte)v;
         }
@@ -148,7 +148,7 @@ namespace ReliefTexture
         {
           for (int x = 0; x < w; x++)
           {
-            int v = (int)Math.Round((double)(Math.Max(0f, Math.Min(1f, px[y * w + x])) * 255f));
+            int v = (int)Math.Round(Math.Max(0f, Math.Min(1f, px[y * w + x])) * 255f);
             row[x] = unchecked((int)0xFF000000) | (v << 16) | (v << 8) | v;
           }
           // Stride can exceed 4·w, so each row is copied at its own Stride offset.

@@ -92,9 +92,9 @@ namespace ReliefTexture
             {
                 // The multiplications wrap on overflow, and the seed enters the mix so each seed
                 // gets its own feature points.
-                int h = x * unchecked((int)0x8DA6B343) ^ y * unchecked((int)0xD8163841) ^ z * unchecked((int)0xCB1AB31F) ^ (int)seed * unchecked((int)0x9E3779B9);
-                h = (h ^ (int)((uint)h >> 16)) * unchecked((int)0x7FEB352D);
-                h = (h ^ (int)((uint)h >> 15)) * unchecked((int)0x846CA68B);
+                int h = x * (int)0x8DA6B343 ^ y * (int)0xD8163841 ^ z * (int)0xCB1AB31F ^ (int)seed * (int)0x9E3779B9;
+                h = (h ^ (int)((uint)h >> 16)) * (int)0x7FEB352D;
+                h = (h ^ (int)((uint)h >> 15)) * (int)0x846CA68B;
                 return (uint)(h ^ (int)((uint)h >> 16));
             }
         }
