@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Rhino.Geometry;
 using Grasshopper.Kernel;
 
@@ -102,7 +103,7 @@ namespace ReliefTexture
             }
             // Inversion applies to the written image only and is undone again for the returned
             // field.
-            if (invert) hgt = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(hgt, v => 1f - v));
+            if (invert) hgt = hgt.Select(v => 1f - v).ToArray();
             string info = $"{w} × {h} px · pixel {pixel:0.###} · fraise {(rTool > 0 ? rTool.ToString("0.##") : "—")}" + (uv ? " · texture UV de la surface" : "");
             if (!string.IsNullOrWhiteSpace(path))
             {
@@ -123,7 +124,7 @@ namespace ReliefTexture
                 }
             }
             // le champ renvoyé reflète la pièce usinée, sans l'inversion appliquée à l'image
-            float[] final = invert ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(hgt, v => 1f - v)) : hgt;
+            float[] final = invert ? hgt.Select(v => 1f - v).ToArray() : hgt;
             da.SetData(0, new FieldGoo(new ImageField(final, w, h, plane, width, height, false,
                 "Carte usinée" + (rTool > 0 ? " (fraise R" + rTool + ")" : ""))));
             da.SetData(1, info);

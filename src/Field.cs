@@ -134,7 +134,7 @@ namespace ReliefTexture
             }
             int k0 = 0;
             // k0 pairs each neighbour result with its query point, in the order of q.
-            foreach (int[] nb in Rhino.Geometry.RTree.Point3dKNeighbors(seeds, q, 2))
+            foreach (int[] nb in RTree.Point3dKNeighbors(seeds, q, 2))
             {
                 // With a single neighbour, d2 = d1 and raw is 0.
                 double d1 = seeds[nb[0]].DistanceTo(q[k0]), d2 = nb.Length > 1 ? seeds[nb[1]].DistanceTo(q[k0]) : d1;

@@ -153,10 +153,9 @@ namespace ReliefTexture
             // 0.05 gives 4 M, which is above the 1.5 M cap, so nothing is built.
             if (area / (cell * cell) > 1.5e6) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Cell trop petit (> 1,5 M sommets)"); return; }
 
-            string bad;
             // Only the mesh and the failure text are used here; bad carries the message shown when
             // no mesh can be built.
-            Mesh m = Relief.BaseMesh(support, cell, out _, out _, out _, out bad);
+            Mesh m = Relief.BaseMesh(support, cell, out _, out _, out _, out string bad);
             if (m == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, bad); return; }
             // The weld tolerance scales with the bounding-box diagonal but is never below 1e-6. A
             // part with a 500-unit diagonal welds within 5e-4.
@@ -166,7 +165,7 @@ namespace ReliefTexture
             if (warn != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, warn);
 
             // colore le mesh pour la visualisation (clair = concentration haute)
-            foreach (var t in u) { int g = (int)(40 + 215 * t); m.VertexColors.Add(System.Drawing.Color.FromArgb(g, g, g)); }
+            foreach (var t in u) { int g = (int)(40 + 215 * t); m.VertexColors.Add(Color.FromArgb(g, g, g)); }
             // The colours just added assume one u value per vertex, in vertex order, with each
             // value in 0..1. A value outside that makes FromArgb throw, so m must not change
             // between GrayScott and the colouring.

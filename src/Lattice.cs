@@ -93,8 +93,7 @@ public static class Lattice {
     // Same layout as the grid points: index = i + nx·(j + ny·k).
     var inside = new bool[(long)nx * ny * nz];
     double tol = 1e-9 * bb.Diagonal.Length;
-    int[] fi;
-    Intersection.MeshLine(body, new Line(bb.Min, bb.Max), out fi); // prépare l'octree de la mesh en séquentiel
+    Intersection.MeshLine(body, new Line(bb.Min, bb.Max), out _); // prépare l'octree de la mesh en séquentiel
     Parallel.For(0, ny * nz, jk => {
       int j = jk % ny, k = jk / ny;
       double y = bb.Min.Y + j * voxel + 1.37e-4 * voxel;
@@ -102,7 +101,7 @@ public static class Lattice {
       // The ray starts one voxel outside the box, so the crossing count is zero outside the solid
       // and parity is well defined.
       var hits = Intersection.MeshLine(body, new Line(new Point3d(bb.Min.X - voxel, y, z),
-                                                      new Point3d(bb.Max.X + voxel, y, z)), out int[] fj);
+                                                      new Point3d(bb.Max.X + voxel, y, z)), out _);
       // A row with no hits stays false, that is outside.
       if (hits == null || hits.Length == 0) return;
       var xs = hits.Select(pt => pt.X).OrderBy(x => x).ToList();
@@ -176,7 +175,6 @@ public static class Lattice {
              $"Cell ≤ {2 * maxHole:0.#}, ou Clean = 1 (ne garder que le plus gros morceau)";
 
     var f = new double[nVox];
-    double[] g;
     // The strut radius is wall/2, so wall is the beam diameter.
     if (IsStrut(type))
       Parallel.For(0, nVox, i => { f[i] = Struts(type, pts[i], cell, wall / 2); });
@@ -218,7 +216,7 @@ public static class Lattice {
     }
 
     // Intersection avec le solide, peau optionnelle au-dedans
-    g = new double[nVox];
+    var g = new double[nVox];
     // Taking the maximum keeps material only where the lattice and the solid are both negative.
     Parallel.For(0, nVox, i => { double v = Math.Max(f[i], sdf[i]);
       // The skin is the band from the surface down to depth skin, joined to the lattice by the
@@ -301,7 +299,7 @@ public static class Lattice {
     // This is one axis of a 3-tap box filter. coord gives the position along that axis, so end
     // samples average only their existing neighbours and never wrap into the next row. Example: 0,
     // 3, 6 becomes 1.5, 3, 4.5.
-    void Pass(double[] src, double[] dst, long step, int len, System.Func<long, int> coord) {
+    void Pass(double[] src, double[] dst, long step, int len, Func<long, int> coord) {
       Parallel.For(0, src.Length, i => {
         int p = coord(i); double s = src[i]; int cnt = 1;
         if (p > 0) { s += src[i - step]; cnt++; }

@@ -43,7 +43,7 @@ namespace ReliefTexture
             // component had.
             int legacy = 0;
             while (reader.FindChunk("param_input", legacy) != null) legacy++;
-            var suffix = new System.Collections.Generic.List<IGH_Param>();
+            var suffix = new List<IGH_Param>();
             // The guard legacy > 0 leaves every input in place when the file stores no input
             // chunks. Otherwise trailing inputs are removed until the count matches the file.
             while (legacy > 0 && Params.Input.Count > legacy) // anciennes entrées d'abord, puis nouvelles
@@ -84,8 +84,7 @@ namespace ReliefTexture
                     m.Append(part);
                 // The weld tolerance scales with the model size. For example, a diagonal of 200
                 // gives 2e-4, and anything at or under 1 unit gives 1e-6.
-                Mesh welded = Relief.WeldByPosition(m, 1e-6 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length), out _);
-                m = welded;
+                m = Relief.WeldByPosition(m, 1e-6 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length), out _);
             }
             if (m == null || m.Vertices.Count == 0) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Géométrie non supportée"); return; }
             if (!m.IsClosed) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Géométrie non fermée : intérieur/extérieur incertain");

@@ -127,7 +127,7 @@ namespace ReliefTexture
 
         public void Worley(Point3d p, out double f1, out double f2)
         {
-            double f3; Worley3(p, out f1, out f2, out f3);
+            Worley3(p, out f1, out f2, out _);
         }
     }
 }

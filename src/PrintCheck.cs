@@ -169,14 +169,13 @@ namespace ReliefTexture
     // Aire (positive) d'un contour planaire par la formule du shoelace dans le plan ajusté.
     static double LoopArea(Polyline pl)
     {
-      Plane pln; Plane.FitPlaneToPoints(pl, out pln);
+      Plane.FitPlaneToPoints(pl, out Plane pln);
       double s = 0;
       // The polyline is closed, so its last point repeats the first and each edge is visited once.
       for (int i = 0; i < pl.Count - 1; i++)
       {
-        double ax, ay, bx, by;
-        pln.ClosestParameter(pl[i], out ax, out ay);
-        pln.ClosestParameter(pl[i + 1], out bx, out by);
+        pln.ClosestParameter(pl[i], out double ax, out double ay);
+        pln.ClosestParameter(pl[i + 1], out double bx, out double by);
         s += ax * by - bx * ay;
       }
       return Math.Abs(s) / 2.0;
@@ -189,8 +188,8 @@ namespace ReliefTexture
       if (r.Closed)
         s.AppendLine($"Volume {r.Volume / 1000.0:0.##} cm³ · masse {r.Mass:0.#} g · coût matière {r.Cost:0.00}");
       if (r.Closed && double.IsInfinity(r.MinWall))
-        s.AppendLine($"Épaisseur : non mesurée");
-      if (r.Closed && double.IsInfinity(r.MinWall) == false)
+        s.AppendLine("Épaisseur : non mesurée");
+      if (r.Closed && !double.IsInfinity(r.MinWall))
         s.AppendLine($"Paroi la plus fine {r.MinWall:0.##} (1er centile ; min {minWall}) · {r.ThinShare:P1} de la surface trop fine");
       // Advice is added only when more than 2 % of the faces overhang.
       s.AppendLine($"Porte-à-faux > {maxOver}° : {r.OverhangShare:P1} des faces" + (r.OverhangShare > 0.02 ? " → supports ou réorienter" : ""));

@@ -754,9 +754,8 @@ namespace ReliefTexture
 
         static Mesh Solidify(Mesh m, Point3d[] back)
         {
-            int[] map;
             // The tolerance is relative to the bounding-box diagonal and never below 1e-6.
-            m = WeldByPosition(m, 1e-6 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length), out map);
+            m = WeldByPosition(m, 1e-6 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length), out int[] map);
             var backV = new Point3d[m.Vertices.Count];
             // When several vertices merge, the back position of the last one mapped wins.
             for (int i = 0; i < map.Length; i++) backV[map[i]] = back[i];
@@ -794,7 +793,7 @@ namespace ReliefTexture
             outM.Faces.AddFaces(faces);
             if (m.VertexColors.Count == n)
             {
-                var c0 = m.VertexColors.Select(c => c).ToArray();
+                var c0 = m.VertexColors.ToArray();
                 // Back copies reuse the front colors.
                 outM.VertexColors.AppendColors(c0.Concat(c0).ToArray());
             }

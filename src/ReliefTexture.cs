@@ -225,8 +225,7 @@ namespace ReliefTexture
             // remapped only when a curve is given. The remap wraps the pattern before Relief.Build
             // samples it.
             if (da.GetData(18, ref profile)) field = new RemapField(field, Relief.ProfileLut(profile), 1.0, 0, false);
-            string warn;
-            Mesh result = Relief.Build(surf, field, opt, out warn);
+            Mesh result = Relief.Build(surf, field, opt, out string warn);
             Report(this, result, warn);
             da.SetData(0, result);
         }
@@ -280,8 +279,7 @@ namespace ReliefTexture
             // Index 10 is skipped here because it is read as a list by Attractors below.
             da.GetData(11, ref opt.Radius); da.GetData(12, ref opt.Invert);
             opt.Attractors = Attractors(da, 10);
-            string warn;
-            Mesh result = Relief.Build(surf, field, opt, out warn);
+            Mesh result = Relief.Build(surf, field, opt, out string warn);
             Report(this, result, warn);
             da.SetData(0, result);
         }
