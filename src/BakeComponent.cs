@@ -96,10 +96,10 @@ namespace ReliefTexture
             {
                 // For example, R = 1 at 0.098 per pixel is about 10.2 px. The cap at 40 px bounds
                 // the cost of the closing.
-                double rTool2 = rTool / pixel;                  // en pixels
-                if (rTool2 > 40) { AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Fraise ≫ pixel : simulation limitée à 40 px de rayon (baisser Resolution)"); rTool2 = 40; }
+                double toolPx = rTool / pixel;                  // en pixels
+                if (toolPx > 40) { AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Fraise ≫ pixel : simulation limitée à 40 px de rayon (baisser Resolution)"); toolPx = 40; }
                 // Depth is floored at 1e-6 so the closing never receives a zero depth.
-                hgt = Heightmap.BallClosing(hgt, w, h, Math.Max(depth, 1e-6), rTool2, pixel);
+                hgt = Heightmap.BallClosing(hgt, w, h, Math.Max(depth, 1e-6), toolPx, pixel);
             }
             // Inversion applies to the written image only and is undone again for the returned
             // field.

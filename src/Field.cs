@@ -124,10 +124,10 @@ namespace ReliefTexture
                 System.Threading.Tasks.Parallel.For(0, q.Length, i =>
                 {
                     double rho = Math.Sqrt(q[i].X * q[i].X + q[i].Y * q[i].Y);
-                    double tip = Math.Atan2(q[i].Y, q[i].X);
+                    double theta = Math.Atan2(q[i].Y, q[i].X);
                     // Brightness is periodic in angle, and twist shifts the phase with log radius.
                     // Radius is floored so the log stays finite at the origin.
-                    double bras = 0.5 + 0.5 * Math.Cos(arms * tip + twist * Math.Log(Math.Max(rho, 1e-9) / spacing));
+                    double bras = 0.5 + 0.5 * Math.Cos(arms * theta + twist * Math.Log(Math.Max(rho, 1e-9) / spacing));
                     h[i] = Math.Pow(bras, 0.5 + (1.0 - Math.Min(width, 1.0)) * 4.0);   // plus Width est petit, plus les bras sont fins
                 });
                 return;

@@ -107,14 +107,14 @@ namespace ReliefTexture
             SizeF m; using (var tmp = new Bitmap(1, 1)) using (var graph = Graphics.FromImage(tmp)) m = graph.MeasureString(text, f);
             // 20 px plus twice the blur radius per side keeps the blurred falloff off the bitmap
             // edge.
-            int pad2 = 20 + 2 * pad;
-            int w = (int)Math.Ceiling(m.Width) + 2 * pad2, h = (int)Math.Ceiling(m.Height) + 2 * pad2;
+            int border = 20 + 2 * pad;
+            int w = (int)Math.Ceiling(m.Width) + 2 * border, h = (int)Math.Ceiling(m.Height) + 2 * border;
             using var bmp = new Bitmap(w, h);
             using (var g = Graphics.FromImage(bmp)) {
                 g.Clear(Color.Black);
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                 // White on black: glyph interiors read 1, background 0.
-                g.DrawString(text, f, System.Drawing.Brushes.White, pad2, pad2);
+                g.DrawString(text, f, System.Drawing.Brushes.White, border, border);
             }
             var px = Blur(Gray(bmp), w, h, pad);
             // Dividing pixels by sc restores model units for the sheet size.

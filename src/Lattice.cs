@@ -163,16 +163,16 @@ public static class Lattice {
     });
 
     // Demi-épaisseur max du solide : profondeur maximale de la SDF
-    double maxHole = -sdf.Min();
-    // Example: maxHole 0.9 reports a thickness of about 1.8 and suggests a voxel of 0.3.
-    if (maxHole < 2 * voxel)
-      note = $"Solide trop mince pour la grille (≈ {2 * maxHole:0.#} d'épaisseur, voxel {voxel:0.##}) : " +
-             $"réduire Voxel à {Math.Max(maxHole / 3, 0.001):0.##} ou moins";
-    else if (!network && skin <= 0 && type != 4 && cell > 4 * maxHole)
-      note = $"Cell ({cell:0.#}) bien plus grande que l'épaisseur du solide (≈ {2 * maxHole:0.#}) : " +
+    double maxDepth = -sdf.Min();
+    // Example: maxDepth 0.9 reports a thickness of about 1.8 and suggests a voxel of 0.3.
+    if (maxDepth < 2 * voxel)
+      note = $"Solide trop mince pour la grille (≈ {2 * maxDepth:0.#} d'épaisseur, voxel {voxel:0.##}) : " +
+             $"réduire Voxel à {Math.Max(maxDepth / 3, 0.001):0.##} ou moins";
+    else if (!network && skin <= 0 && type != 4 && cell > 4 * maxDepth)
+      note = $"Cell ({cell:0.#}) bien plus grande que l'épaisseur du solide (≈ {2 * maxDepth:0.#}) : " +
              $"la feuille se découpe en rubans détachés. " +
              $"Au choix : Network = vrai (coque percée de trous organiques, d'un seul tenant), une peau (Skin), " +
-             $"Cell ≤ {2 * maxHole:0.#}, ou Clean = 1 (ne garder que le plus gros morceau)";
+             $"Cell ≤ {2 * maxDepth:0.#}, ou Clean = 1 (ne garder que le plus gros morceau)";
 
     var f = new double[nVox];
     // The strut radius is wall/2, so wall is the beam diameter.
@@ -207,8 +207,8 @@ public static class Lattice {
         // distance in model units, and the 0.2 floor stops blow-up where the gradient vanishes.
         // Example: cell 10 gives k2 ≈ 0.628, so a value of 0.5 with unit gradient lies about 0.8
         // from the surface.
-        double dx2 = k2 * Math.Max(0.2, Math.Sqrt(gx * gx + gy * gy + gz * gz));
-        double d = Tpms(type, x, y, z) / dx2;
+        double gradLen = k2 * Math.Max(0.2, Math.Sqrt(gx * gx + gy * gy + gz * gz));
+        double d = Tpms(type, x, y, z) / gradLen;
         // Network keeps the whole negative side as one solid with holes. Otherwise |d| < wall/2
         // leaves a sheet of thickness wall.
         f[i] = network ? d - wall / 2 : Math.Abs(d) - wall / 2;

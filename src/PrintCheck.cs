@@ -138,12 +138,12 @@ namespace ReliefTexture
         // Diamètre équivalent = 4·A/P.
         var loops = (m.GetNakedEdges() ?? new Polyline[0]).Where(pl => pl.IsClosed && pl.Count > 3).ToList();
         var len = loops.Select(pl => pl.Length).ToList();
-        double big = len.Count > 0 ? len.OrderBy(x => x).ElementAt(len.Count / 2) : 0;
+        double median = len.Count > 0 ? len.OrderBy(x => x).ElementAt(len.Count / 2) : 0;
         for (int i = 0; i < loops.Count; i++)
         {
           // Only the longest loop can be the outer boundary, and only if it exceeds ten times the
           // median. A single loop equals its own median, so it counts as a hole.
-          if (len[i] > 10 * big && len[i] == len.Max()) continue; // contour extérieur
+          if (len[i] > 10 * median && len[i] == len.Max()) continue; // contour extérieur
           // 4A/P equals the diameter for a circle: for r = 5, A = 78.54 and P = 31.42, giving 10.
           double dEq = 4 * LoopArea(loops[i]) / len[i];
           r.Holes++;

@@ -201,8 +201,8 @@ namespace ReliefTexture
         {
             IGH_GeometricGoo geo = null;
             if (!da.GetData(0, ref geo) || geo == null) return;
-            var surf = ToGeometry(geo);
-            if (surf == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Géométrie non supportée"); return; }
+            var target = ToGeometry(geo);
+            if (target == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Géométrie non supportée"); return; }
             int pattern = 0, octaves = 3, seed = 0;
             double scale = 10, width = 0.25, warp = 0.3;
             var opt = new ApplyOptions();
@@ -225,7 +225,7 @@ namespace ReliefTexture
             // remapped only when a curve is given. The remap wraps the pattern before Relief.Build
             // samples it.
             if (da.GetData(18, ref profile)) field = new RemapField(field, Relief.ProfileLut(profile), 1.0, 0, false);
-            Mesh result = Relief.Build(surf, field, opt, out string warn);
+            Mesh result = Relief.Build(target, field, opt, out string warn);
             Report(this, result, warn);
             da.SetData(0, result);
         }
@@ -268,8 +268,8 @@ namespace ReliefTexture
         {
             IGH_GeometricGoo geo = null;
             if (!da.GetData(0, ref geo) || geo == null) return;
-            var surf = ToGeometry(geo);
-            if (surf == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Géométrie non supportée"); return; }
+            var target = ToGeometry(geo);
+            if (target == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Géométrie non supportée"); return; }
             var field = GetField(da, 1);
             if (field == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Entrée F : brancher un champ Relief"); return; }
             var opt = new ApplyOptions();
@@ -279,7 +279,7 @@ namespace ReliefTexture
             // Index 10 is skipped here because it is read as a list by Attractors below.
             da.GetData(11, ref opt.Radius); da.GetData(12, ref opt.Invert);
             opt.Attractors = Attractors(da, 10);
-            Mesh result = Relief.Build(surf, field, opt, out string warn);
+            Mesh result = Relief.Build(target, field, opt, out string warn);
             Report(this, result, warn);
             da.SetData(0, result);
         }
@@ -341,15 +341,15 @@ namespace ReliefTexture
         {
             Plane plane = Plane.WorldXY;
             int count = 800, mode = 0, arms = 21;
-            double spacing = 3, expo = 0.5, angle = 137.508, width = 0.25, twist = 8;
-            da.GetData(0, ref plane); da.GetData(1, ref count); da.GetData(2, ref spacing); da.GetData(3, ref expo);
+            double spacing = 3, growth = 0.5, angle = 137.508, width = 0.25, twist = 8;
+            da.GetData(0, ref plane); da.GetData(1, ref count); da.GetData(2, ref spacing); da.GetData(3, ref growth);
             da.GetData(4, ref angle); da.GetData(5, ref mode); da.GetData(6, ref width); da.GetData(7, ref arms); da.GetData(8, ref twist);
             // Fewer than 2 seeds or a non-positive spacing ends the solve with no field output.
             if (spacing <= 0 || count < 2) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Spacing > 0 et Count ≥ 2"); return; }
             // An oversized Count is clamped with a warning rather than rejected, so a field is
             // still produced.
             if (count > 200000) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Count limité à 200 000"); count = 200000; }
-            da.SetData(0, new FieldGoo(new PhylloField(plane, count, spacing, expo, angle, mode, width, arms, twist)));
+            da.SetData(0, new FieldGoo(new PhylloField(plane, count, spacing, growth, angle, mode, width, arms, twist)));
         }
     }
 }
