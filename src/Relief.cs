@@ -392,14 +392,14 @@ namespace ReliefTexture
 
             var outM = new Mesh();
             Point3d[] back = o.Thickness > 0 ? new Point3d[P.Count] : null;
-            bool pierceFades = o.Pierce > 0 && o.Rim != 0;
+            bool addRim = o.Pierce > 0 && o.Rim != 0;
 
             for (int i = 0; i < P.Count; i++)
             {
                 // Fade only applies when border distances exist.
                 double fade = o.Fade > 0 && BD != null ? Smooth(0, o.Fade, BD[i]) : 1.0;
                 double d = o.Depth * H[i] * MK[i] * fade;
-                if (pierceFades)
+                if (addRim)
                     d += o.Rim * (1 - Smooth(0, Math.Max(o.RimWidth, 1e-3), G[i])) * MK[i] * fade;
 
                 outM.Vertices.Add(P[i] + NN[i] * d);
@@ -447,12 +447,12 @@ namespace ReliefTexture
 
             foreach (var f in faces)
             {
-                bool all0 = true, allPos = true;
-                // After this loop all0 is true only when every corner has G > 0 (face kept whole),
-                // and allPos only when no corner has G > 0 (face lies in the hole).
-                foreach (int v in f) { if (G[v] > 0) allPos = false; else all0 = false; }
-                if (all0) { outFaces.Add(f); continue; }
-                if (allPos) continue; // hole
+                bool allPos = true, nonePos = true;
+                // After this loop allPos is true only when every corner has G > 0 (face kept whole),
+                // and nonePos only when no corner has G > 0 (face lies in the hole).
+                foreach (int v in f) { if (G[v] > 0) nonePos = false; else allPos = false; }
+                if (allPos) { outFaces.Add(f); continue; }
+                if (nonePos) continue; // hole
 
                 // normalize to triangles once (quad = fan at f[0])
                 var tris = f.Length == 4
